@@ -202,4 +202,16 @@ public partial class AccountLoginWindow : Window
 			}
 		}
 	}
+
+	private static T? FindAncestor<T>(DependencyObject current) where T : DependencyObject
+	{
+		// Walks up the visual tree from the pressed element until a T or the root is reached.
+		while (current != null)
+		{
+			if (current is T match)
+				return match;
+			current = System.Windows.Media.VisualTreeHelper.GetParent(current);
+		}
+		return null;
+	}
 }

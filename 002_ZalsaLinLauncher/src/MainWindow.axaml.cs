@@ -1106,8 +1106,8 @@ namespace ZalsaLin.Launcher
                 IsSelectedAccountSessionValidated(),
                 _manifestService,
                 _clientStateService,
-                isBanned: meta?.IsBanned ?? false,
-                isWhitelisted: meta?.IsWhitelisted ?? true);
+                isAccountBanned: meta?.IsBanned ?? false,
+                isAccountWhitelisted: meta?.IsWhitelisted ?? true);
             GameLaunchStatusText.Text = _gameLaunchReadiness.StatusText;
             SpielStartenButton.IsEnabled = _gameLaunchReadiness.CanLaunch;
         }

@@ -33,8 +33,10 @@ public class LauncherAppManifestService
     public async Task<LauncherAppManifestLoadResult> LoadManifestAsync(
         CancellationToken cancellationToken = default)
     {
-        // A blank URL is reported as not configured, separately from network failures.
-        if (string.IsNullOrWhiteSpace(_manifestUrl))
+        // A blank or non-HTTP(S) URL is reported as not configured, separately from network failures.
+        if (string.IsNullOrWhiteSpace(_manifestUrl)
+            || (!_manifestUrl.StartsWith("http://", StringComparison.OrdinalIgnoreCase)
+                && !_manifestUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase)))
             return LauncherAppManifestLoadResult.NotConfigured();
 
         try

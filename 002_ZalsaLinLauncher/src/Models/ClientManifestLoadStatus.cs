@@ -1,0 +1,9 @@
+namespace ZalsaLin.Launcher.Models
+{
+    public enum ClientManifestLoadStatus
+    {
+        Loaded,
+        Unreachable,
+        NotConfigured
+    }
+}

@@ -1,0 +1,10 @@
+namespace ZalsaLin.Launcher.Models
+{
+    public enum LauncherUpdateStatus
+    {
+        UpToDate,
+        UpdateAvailable,
+        Unreachable,
+        NotConfigured
+    }
+}

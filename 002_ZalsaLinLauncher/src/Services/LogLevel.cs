@@ -1,0 +1,9 @@
+namespace ZalsaLin.Launcher.Services
+{
+    public enum LogLevel
+    {
+        Info,
+        Warn,
+        Error
+    }
+}
