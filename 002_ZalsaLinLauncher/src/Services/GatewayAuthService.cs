@@ -22,6 +22,13 @@ public class GatewayAuthService
         Timeout = ResponseTimeout
     };
 
+    private readonly string _apiBaseUrl;
+
+    public GatewayAuthService(string apiBaseUrl = LauncherApiBaseUrl)
+    {
+        _apiBaseUrl = apiBaseUrl;
+    }
+
     public async Task<GatewayLoginResult> LoginAsync(
         LauncherConfig config,
         string username,
@@ -188,9 +195,9 @@ public class GatewayAuthService
     /// <summary>
     /// Explizite HTTPS-URL fuer den Account-Dienst.
     /// </summary>
-    private const string LauncherApiBaseUrl = "https://api.privolio.example";
+    internal const string LauncherApiBaseUrl = "https://api.privolio.example";
 
-    private static async Task<HttpResponseMessage> PostJsonAsync(
+    private async Task<HttpResponseMessage> PostJsonAsync(
         string path,
         object payload,
         CancellationToken cancellationToken)
@@ -199,12 +206,12 @@ public class GatewayAuthService
         using var content = new StringContent(json, Encoding.UTF8, "application/json");
         // The base URL and path are joined by plain concatenation, so every path must start with
         // "/".
-        var response = await Http.PostAsync(LauncherApiBaseUrl + path, content, cancellationToken);
+        var response = await Http.PostAsync(_apiBaseUrl + path, content, cancellationToken);
         response.EnsureSuccessStatusCode();
         return response;
     }
 
-    private static async Task<JsonElement> ReadJsonRootAsync(
+    internal static async Task<JsonElement> ReadJsonRootAsync(
         HttpResponseMessage response,
         CancellationToken cancellationToken)
     {
@@ -266,7 +273,7 @@ public class GatewayAuthService
         return value.ToString();
     }
 
-    private static bool JsonBool(JsonElement root, string property)
+    internal static bool JsonBool(JsonElement root, string property)
     {
         // Only a JSON true counts; the strings "true" and 1 are read as false.
         return root.TryGetProperty(property, out var value) && value.ValueKind == JsonValueKind.True;
