@@ -11,9 +11,13 @@ namespace ZalsaLin.Launcher.Services
         private const string NewsApiUrl = "https://api.gamehost.example/api/news";
         private const int MaxCards = 3;
 
+        private readonly string _newsApiUrl;
+
+        public NewsService(string newsApiUrl = NewsApiUrl) => _newsApiUrl = newsApiUrl;
+
         public async Task<List<LauncherNewsItem>> LoadNewsAsync()
         {
-            var json = await Http.GetStringAsync(NewsApiUrl);
+            var json = await Http.GetStringAsync(_newsApiUrl);
             if (string.IsNullOrWhiteSpace(json)) return [];
 
             using var doc = JsonDocument.Parse(json);

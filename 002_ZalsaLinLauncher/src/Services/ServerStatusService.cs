@@ -16,6 +16,10 @@ namespace ZalsaLin.Launcher.Services
 
         private const string OnlinePlayersUrl = "https://api.gamehost.example/api/online-players";
 
+        private readonly string _onlinePlayersUrl;
+
+        public ServerStatusService(string onlinePlayersUrl = OnlinePlayersUrl) => _onlinePlayersUrl = onlinePlayersUrl;
+
         public async Task<ServerStatusResult> CheckAsync(LauncherConfig config)
         {
             try
@@ -35,13 +39,13 @@ namespace ZalsaLin.Launcher.Services
             }
         }
 
-        private static async Task<int?> FetchPlayersOnlineSafelyAsync()
+        private async Task<int?> FetchPlayersOnlineSafelyAsync()
         {
             // Anzahl ist rein informativ. Jeder Fehlschlag fällt still auf null zurück,
             // damit der OFFLINE-Pfad der Statusprüfung unberührt bleibt.
             try
             {
-                using var response = await HttpClient.GetAsync(OnlinePlayersUrl);
+                using var response = await HttpClient.GetAsync(_onlinePlayersUrl);
 
                 if (!response.IsSuccessStatusCode)
                 {
