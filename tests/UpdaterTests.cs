@@ -1,15 +1,18 @@
 using System.Diagnostics;
 using System.IO.Compression;
+using ZalsaLin.Launcher.Services;
 using static ZalsaLin.Launcher.Tests.TestSupport;
 
 namespace ZalsaLin.Launcher.Tests;
 
 public class UpdaterTests
 {
-    private static async Task<int> RunUpdaterAsync(params string[] args)
+    private static readonly string UpdaterDll = Path.Combine(AppContext.BaseDirectory, "ZalsaLin.Launcher.Updater.dll");
+
+    private static async Task<int> RunUpdaterAsync(string updaterDll, params string[] args)
     {
         var startInfo = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-        startInfo.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ZalsaLin.Launcher.Updater.dll"));
+        startInfo.ArgumentList.Add(updaterDll);
         foreach (var arg in args) startInfo.ArgumentList.Add(arg);
         using var process = Process.Start(startInfo)!;
         await process.StandardOutput.ReadToEndAsync();
@@ -49,7 +52,7 @@ public class UpdaterTests
         var record = Path.Combine(dir.Path, "restarted.txt");
         var launcher = RecordingScript(dir, "install/launcher.sh", record);
 
-        var exitCode = await RunUpdaterAsync(install, zip, launcher, EndedProcessId(), Sha256Of(zip), new FileInfo(zip).Length.ToString());
+        var exitCode = await RunUpdaterAsync(UpdaterDll, install, zip, launcher, EndedProcessId(), Sha256Of(zip), new FileInfo(zip).Length.ToString());
 
         Assert.Equal(0, exitCode);
         Assert.Equal("new", File.ReadAllText(Path.Combine(install, "ZalsaLinLauncher.dll")));
@@ -74,7 +77,7 @@ public class UpdaterTests
         var size = new FileInfo(zip).Length + (fault == "wrong size" ? 1 : 0);
         var hash = fault == "wrong hash" ? new string('0', 64) : Sha256Of(zip);
 
-        var exitCode = await RunUpdaterAsync(install, zip, Path.Combine(dir.Path, "missing-launcher"), EndedProcessId(), hash, size.ToString());
+        var exitCode = await RunUpdaterAsync(UpdaterDll, install, zip, Path.Combine(dir.Path, "missing-launcher"), EndedProcessId(), hash, size.ToString());
 
         Assert.Equal(0, exitCode);
         Assert.Equal("old", File.ReadAllText(Path.Combine(install, "ZalsaLinLauncher.dll")));
@@ -84,6 +87,17 @@ public class UpdaterTests
     [Fact]
     public async Task FewerThanSixArgumentsExitWithOne()
     {
-        Assert.Equal(1, await RunUpdaterAsync("install", "update.zip", "launcher", "1", "hash"));
+        Assert.Equal(1, await RunUpdaterAsync(UpdaterDll, "install", "update.zip", "launcher", "1", "hash"));
+    }
+
+    [Fact]
+    public async Task LauncherBuildShipsAReadyLauncherManifestAndTheUpdater()
+    {
+        var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
+        var launcherOutput = Path.GetFullPath(Path.Combine(
+            AppContext.BaseDirectory, "..", "..", "..", "..", "002_ZalsaLinLauncher", "src", "bin", configuration, "net8.0-windows"));
+
+        Assert.True(new ManifestService(launcherOutput).CheckManifestAndFiles().IsReady);
+        Assert.Equal(1, await RunUpdaterAsync(Path.Combine(launcherOutput, "Updater", "ZalsaLin.Launcher.Updater.dll")));
     }
 }
