@@ -6,8 +6,6 @@ namespace ZalsaLin.Launcher.Tests;
 
 public class AccountTests
 {
-    private const string Device = "nd-0123456789abcdef0123456789abcdef";
-
     [Fact]
     public async Task Login_GivesSessionAndFlags_OrTheGermanReason()
     {

@@ -7,8 +7,6 @@ namespace ZalsaLin.Launcher.Tests;
 
 public class GameStartTests
 {
-    private const string Device = "nd-0123456789abcdef0123456789abcdef";
-
     [Fact]
     public void Readiness_ReportsTheFirstFailingGateInOrder_AndCanLaunchWhenAllPass()
     {

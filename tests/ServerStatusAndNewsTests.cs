@@ -14,8 +14,8 @@ public class ServerStatusAndNewsTests
         using var portal = StartPortal(dir.Path);
         var gateway = new GatewayAuthService(portal.BaseUrl);
         var config = ConfigService.CreateDefault();
-        var session = (await gateway.LoginAsync(config, "Alice", "secret", "nd-0123456789abcdef")).SessionId!;
-        await gateway.RequestLaunchAsync(config, session, "nd-0123456789abcdef");
+        var session = (await gateway.LoginAsync(config, "Alice", "secret", Device)).SessionId!;
+        await gateway.RequestLaunchAsync(config, session, Device);
         config.ServerHost = "127.0.0.1";
         config.ServerPort = portal.GamePort;
         var service = new ServerStatusService(portal.BaseUrl + "/api/online-players");

@@ -35,6 +35,8 @@ public sealed class ListProgress<T> : IProgress<T>
 
 public static class TestSupport
 {
+    public const string Device = "nd-0123456789abcdef0123456789abcdef";
+
     public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
     public static string Sha256Of(string path) => Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path)));
