@@ -54,14 +54,20 @@ public sealed class GamePortalStub : IDisposable
         GamePort = ((IPEndPoint)_gameServer.LocalEndpoint).Port;
         _ = AcceptGameClientsAsync();
 
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var httpPort = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        BaseUrl = $"http://127.0.0.1:{httpPort}";
+        BaseUrl = $"http://127.0.0.1:{FreeLoopbackPort()}";
         _http.Prefixes.Add(BaseUrl + "/");
         _http.Start();
         _ = ServeAsync();
+    }
+
+    /// <summary>A port on 127.0.0.1 that nothing listens on at the moment of the call.</summary>
+    public static int FreeLoopbackPort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
     }
 
     private async Task AcceptGameClientsAsync()

@@ -23,7 +23,7 @@ public class ServerStatusAndNewsTests
         var online = await service.CheckAsync(config);
         Assert.Equal((ServerStatus.Online, 1), (online.Status, online.PlayersOnline));
 
-        config.ServerPort = new Uri(DownUrl()).Port;
+        config.ServerPort = GamePortalStub.FreeLoopbackPort();
         Assert.Equal(ServerStatus.Offline, (await service.CheckAsync(config)).Status);
     }
 

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.Json;
 using ZalsaLin.Launcher.Stubs;
@@ -42,14 +40,7 @@ public static class TestSupport
     public static string Sha256Of(string path) => Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path)));
 
     /// <summary>A URL on this machine where nothing listens, for a server that is down.</summary>
-    public static string DownUrl()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return $"http://127.0.0.1:{port}";
-    }
+    public static string DownUrl() => $"http://127.0.0.1:{GamePortalStub.FreeLoopbackPort()}";
 
     /// <summary>An executable shell script that appends its arguments, one a line, to a record file.</summary>
     public static string RecordingScript(TempDir dir, string relativePath, string recordPath)
