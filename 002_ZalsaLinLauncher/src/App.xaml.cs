@@ -17,8 +17,9 @@ public partial class App : Application
 		if (!createdNew)
 		{
 			MessageBox.Show("ZalsaLin Launcher läuft bereits.", "ZalsaLin", MessageBoxButton.OK, MessageBoxImage.Information);
-			// Shutdown alone does not stop StartupUri from loading, so return skips
-			// base.OnStartup.
+			// WPF loads StartupUri after OnStartup and Shutdown only queues the exit, so clearing
+			// StartupUri is what keeps the main window from being built.
+			StartupUri = null;
 			Shutdown();
 			return;
 		}

@@ -1176,6 +1176,7 @@ namespace ZalsaLin.Launcher
             bool? applied = dialog.ShowDialog();
             if (applied == true)
             {
+                ApplyActiveServerToConfig();
                 _configService.Save(_config);
                 _logService.Info("Einstellungen gespeichert");
                 ShowSavedStatus();
