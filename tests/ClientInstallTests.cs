@@ -49,6 +49,13 @@ public class ClientInstallTests
         Assert.Equal((0, 1, false), (damaged.MissingFileCount, damaged.InvalidFileCount, damaged.IsReady));
         Assert.True((await install.InstallOrUpdateAsync()).Success);
         Assert.True((await install.CheckClientFilesAsync()).IsReady);
+
+        var (size, sha256) = LargeZeroFile(dir, "Client/Data/large.pak");
+        var manifestPath = Path.Combine(dir.Path, "patch", "launcher_client_manifest.json");
+        var manifest = JsonSerializer.Deserialize<ClientManifest>(File.ReadAllText(manifestPath), Json)!;
+        manifest.Files.Add(new ClientManifestFile { Path = "Data/large.pak", Size = size, Sha256 = sha256 });
+        File.WriteAllText(manifestPath, JsonSerializer.Serialize(manifest, Json));
+        Assert.True((await install.CheckClientFilesAsync()).IsReady);
     }
 
     [Fact]

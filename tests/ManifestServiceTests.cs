@@ -38,5 +38,8 @@ public class ManifestServiceTests
 
         var invalid = CheckWith("0.1.54-alpha");
         Assert.Equal((true, false, "Manifest: ungültig"), (invalid.IsManifestAvailable, invalid.IsManifestValid, invalid.ManifestStatusText));
+
+        var (size, sha256) = LargeZeroFile(dir, "data/large.pak");
+        Assert.True(CheckWith("0.1.54-alpha", good, new LauncherManifestFile { Path = "data/large.pak", Size = size, Sha256 = sha256 }).IsReady);
     }
 }

@@ -39,6 +39,13 @@ public static class TestSupport
 
     public static string Sha256Of(string path) => Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path)));
 
+    /// <summary>Writes a sparse file of 2 GiB zeros, too large for one byte array; gives its size and SHA-256.</summary>
+    public static (long Size, string Sha256) LargeZeroFile(TempDir dir, string relativePath)
+    {
+        using (var stream = File.OpenWrite(dir.Write(relativePath, ""))) stream.SetLength(1L << 31);
+        return (1L << 31, "a7c744c13cc101ed66c29f672f92455547889cc586ce6d44fe76ae824958ea51");
+    }
+
     /// <summary>A URL on this machine where nothing listens, for a server that is down.</summary>
     public static string DownUrl() => $"http://127.0.0.1:{GamePortalStub.FreeLoopbackPort()}";
 

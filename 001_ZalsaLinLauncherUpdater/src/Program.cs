@@ -115,13 +115,13 @@ namespace ZalsaLin.Launcher.Updater
 					return false;
 				}
 
-				byte[] bytes = File.ReadAllBytes(zipPath);
-				if (bytes.Length != expectedSize)
+				if (info.Length != expectedSize)
 				{
 					return false;
 				}
 
-				byte[] hash = SHA256.HashData(bytes);
+				using FileStream stream = File.OpenRead(zipPath);
+				byte[] hash = SHA256.HashData(stream);
 				string hex = Convert.ToHexString(hash);
 				return string.Equals(hex, expectedSha256, StringComparison.OrdinalIgnoreCase);
 			}

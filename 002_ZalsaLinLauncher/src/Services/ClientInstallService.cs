@@ -338,17 +338,16 @@ public class ClientInstallService
                 return FileCheckOutcome.Missing;
             }
 
-            // The whole file is read into memory to hash it, so check cost grows with the largest
-            // file in the manifest.
-            var bytes = File.ReadAllBytes(fullPath);
             // A size mismatch short-circuits before hashing; a manifest Size of -1 or another
             // negative value never matches, so such entries always count as Invalid.
-            if (bytes.Length != file.Size)
+            if (new FileInfo(fullPath).Length != file.Size)
             {
                 return FileCheckOutcome.Invalid;
             }
 
-            var hashBytes = SHA256.HashData(bytes);
+            // The file is hashed as a stream, so files larger than one byte array can be checked.
+            using var stream = File.OpenRead(fullPath);
+            var hashBytes = SHA256.HashData(stream);
             var computedHash = Convert.ToHexString(hashBytes);
             // Hex case is ignored because Convert.ToHexString yields uppercase while the manifest
             // may list lowercase.

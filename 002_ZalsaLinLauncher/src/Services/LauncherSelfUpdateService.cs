@@ -262,13 +262,13 @@ namespace ZalsaLin.Launcher.Services
         {
             try
             {
-                var bytes = File.ReadAllBytes(filePath);
-                if (bytes.Length != expectedSize)
+                if (new FileInfo(filePath).Length != expectedSize)
                 {
                     return false;
                 }
 
-                var hash = System.Security.Cryptography.SHA256.HashData(bytes);
+                using var stream = File.OpenRead(filePath);
+                var hash = System.Security.Cryptography.SHA256.HashData(stream);
                 var hex = Convert.ToHexString(hash);
                 return string.Equals(hex, expectedSha256, StringComparison.OrdinalIgnoreCase);
             }

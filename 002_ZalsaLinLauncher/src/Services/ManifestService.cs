@@ -159,13 +159,13 @@ namespace ZalsaLin.Launcher.Services
                     return SingleFileCheckOutcome.Missing;
                 }
 
-                var bytes = File.ReadAllBytes(fullPath);
-                if (bytes.Length != file.Size)
+                if (new FileInfo(fullPath).Length != file.Size)
                 {
                     return SingleFileCheckOutcome.Invalid;
                 }
 
-                var hashBytes = SHA256.HashData(bytes);
+                using var stream = File.OpenRead(fullPath);
+                var hashBytes = SHA256.HashData(stream);
                 var hash = Convert.ToHexString(hashBytes);
                 if (!string.Equals(hash, file.Sha256, StringComparison.OrdinalIgnoreCase))
                 {
