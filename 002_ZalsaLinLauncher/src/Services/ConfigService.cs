@@ -23,15 +23,16 @@ public class ConfigService
         ConfigFilePath = Path.Combine(directory, ConfigFileName);
     }
 
-    private static string ResolveDefaultConfigDirectory()
+    internal static string ResolveDefaultConfigDirectory()
     {
         var baseDir = AppContext.BaseDirectory;
-        // Four levels up from the build output reaches the source tree during development; for an
-        // installed build this usually climbs to a drive root.
+        // Four levels up from the build output under bin/<Config>/<TFM>/ reaches the source tree
+        // during development.
         var repoRoot = Path.GetFullPath(Path.Combine(baseDir, "..", "..", "..", ".."));
-        // When the climb hits a drive root, settings go under local application data instead of
-        // the root of the drive.
-        if (Path.GetPathRoot(repoRoot) == repoRoot)
+        var isBuildOutput = Path.GetFileName(Path.GetFullPath(Path.Combine(baseDir, "..", ".."))) == "bin";
+        // An installed build, or a climb that hits a drive root, keeps its settings under local
+        // application data instead of an unrelated folder above the install.
+        if (!isBuildOutput || Path.GetPathRoot(repoRoot) == repoRoot)
         {
             return Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),

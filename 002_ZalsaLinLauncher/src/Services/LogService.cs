@@ -16,11 +16,9 @@ namespace ZalsaLin.Launcher.Services
 
         private static string ResolveDefaultLogDirectory()
         {
-            // BaseDirectory liegt bei Dev-Läufen unter bin/<Config>/net8.0-windows/.
-            // Vier Ebenen hoch zum Launcher-Root, damit logs/ dort als stabiler Ablageort bestehen bleibt.
-            var baseDir = AppContext.BaseDirectory;
-            var repoRoot = Path.GetFullPath(Path.Combine(baseDir, "..", "..", "..", ".."));
-            return Path.Combine(repoRoot, "logs");
+            // logs/ liegt neben den Einstellungen: bei Dev-Läufen (bin/<Config>/net8.0-windows/) im
+            // Launcher-Root, bei einer Installation unter den lokalen Anwendungsdaten.
+            return Path.Combine(ConfigService.ResolveDefaultConfigDirectory(), "logs");
         }
 
         public void Log(LogLevel level, string message)
