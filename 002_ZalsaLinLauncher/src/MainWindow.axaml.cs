@@ -367,8 +367,12 @@ namespace ZalsaLin.Launcher
 
                     if (result.Status == GatewaySessionStatus.Valid)
                     {
-                        _validatedSessionDisplayNames.Add(sessionEntry.DisplayName);
-                        _sessionValidationFailedDisplayNames.Remove(sessionEntry.DisplayName);
+                        // Coming back from invalid or unreachable is a change even when the
+                        // metadata below is unchanged.
+                        if (_validatedSessionDisplayNames.Add(sessionEntry.DisplayName))
+                            changed = true;
+                        if (_sessionValidationFailedDisplayNames.Remove(sessionEntry.DisplayName))
+                            changed = true;
                         var existingMeta = metaList.FirstOrDefault(m =>
                             string.Equals(m.DisplayName, sessionEntry.DisplayName, StringComparison.OrdinalIgnoreCase));
                         // Ban and whitelist flags keep their stored values in this step. The loop
@@ -399,11 +403,12 @@ namespace ZalsaLin.Launcher
                     }
                     else if (result.Status == GatewaySessionStatus.Invalid)
                     {
-                        // HashSet.Remove returns false when the name was not validated, so nothing
+                        // HashSet.Remove returns false when the name was in neither set, so nothing
                         // is redrawn in that case.
                         if (_validatedSessionDisplayNames.Remove(sessionEntry.DisplayName))
                             changed = true;
-                        _sessionValidationFailedDisplayNames.Remove(sessionEntry.DisplayName);
+                        if (_sessionValidationFailedDisplayNames.Remove(sessionEntry.DisplayName))
+                            changed = true;
                     }
                     else if (result.Status == GatewaySessionStatus.Unreachable)
                     {
@@ -443,6 +448,9 @@ namespace ZalsaLin.Launcher
             }
             catch
             {
+                // Updates made before the failure are drawn as well.
+                _logService.Error("Account-Status-Aktualisierung fehlgeschlagen");
+                ApplyAccountState(_config);
             }
             finally
             {
