@@ -226,7 +226,7 @@ public class ClientInstallService
         {
             Success = true,
             StatusText = "Client-Dateien geprüft.",
-            MainExecutablePath = executableOutcome == FileCheckOutcome.Unsafe ? null : executablePath,
+            MainExecutablePath = executableOutcome == FileCheckOutcome.Ok ? executablePath : null,
             InstalledVersion = manifest.Version,
         };
     }

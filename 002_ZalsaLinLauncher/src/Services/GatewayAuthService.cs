@@ -87,6 +87,10 @@ public class GatewayAuthService
                 StatusText = "Login erfolgreich."
             };
         }
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+        {
+            throw;
+        }
         catch
         {
             return new GatewayLoginResult

@@ -55,8 +55,15 @@ namespace ZalsaLin.Launcher.Services
                 var url = $"{PortraitBaseUrl}/{folder}/{portraitKey}.png";
                 var bytes = await Http.GetByteArrayAsync(url);
 
-                Directory.CreateDirectory(CacheDir);
-                await File.WriteAllBytesAsync(GetCachePath(portraitKey), bytes);
+                try
+                {
+                    Directory.CreateDirectory(CacheDir);
+                    await File.WriteAllBytesAsync(GetCachePath(portraitKey), bytes);
+                }
+                catch
+                {
+                    // Ohne Cache-Datei wird das geladene Bild trotzdem angezeigt.
+                }
 
                 var bmp = new BitmapImage();
                 bmp.BeginInit();
